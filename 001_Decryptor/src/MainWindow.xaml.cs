@@ -74,7 +74,7 @@ namespace Decryptor
         string FilepathToResultFilename()
         {
             string file = System.IO.Path.GetFileName(this.PathTextBox.Text);
-            string directory = this.PathTextBox.Text.Replace(file, String.Empty);
+            string directory = this.PathTextBox.Text.Substring(0, this.PathTextBox.Text.Length - file.Length);
 
             //Remove ".psdec"
             if (file.Contains(".psdec"))
@@ -83,7 +83,7 @@ namespace Decryptor
             }
             else
             {
-                return directory + "" + file;
+                return directory + "decrypted_" + file;
             }
         }
 
@@ -100,9 +100,10 @@ namespace Decryptor
             aes.Key = key.GetBytes(aes.KeySize / 8);
             aes.IV = key.GetBytes(aes.BlockSize / 8);
 
+            FileStream fsIn = null;
             try
             {
-                FileStream fsIn = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
+                fsIn = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
                 FileStream fsOut = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
                 //Decrypt by using CryptoStreamMode.Write
                 CryptoStream cs = new CryptoStream(fsOut, aes.CreateDecryptor(), CryptoStreamMode.Write);
@@ -125,7 +126,14 @@ namespace Decryptor
                     MessageBox.Show("Successfully Decrypted!");
 
                     //If Successful, Delete Original File
-                    File.Delete(inputFile);
+                    try
+                    {
+                        File.Delete(inputFile);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, "Error!");
+                    }
 
                     //Clear Form
                     ClearForm();
@@ -151,6 +159,17 @@ namespace Decryptor
 
                 //Delete Generated File(if exists when exception occurs)
                 File.Delete(outputFile);
+
+                //Clear Form
+                ClearForm();
+            }
+            catch (Exception ex)
+            {
+                //If the output file can't be created
+                if (fsIn != null)
+                    fsIn.Close();
+
+                MessageBox.Show(ex.Message, "Error!");
 
                 //Clear Form
                 ClearForm();

@@ -193,7 +193,8 @@ namespace USB_Protector_2
             try
             {
                 string path = scanner.FileList[index].ToString();
-                scanner.Kill(path);
+                if (scanner.Kill(path) != "[removed]")
+                    throw new IOException();
                 scanner.FileTable.Rows[index].Delete();
                 scanner.FileList.RemoveAt(index);
                 lstview.Items.Refresh();
@@ -317,7 +318,7 @@ namespace USB_Protector_2
                         pass1.Visibility = Visibility.Hidden;
                         browse.IsEnabled = false;
                         string fileName = Path.GetFileName(location.Text);
-                        string folder = location.Text.Replace(fileName, string.Empty);
+                        string folder = location.Text.Substring(0, location.Text.Length - fileName.Length);
                         fileName = "encrypted_" + fileName;
                         string output = folder + fileName;
                         encryptfile(location.Text, output, password);
@@ -365,12 +366,14 @@ namespace USB_Protector_2
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKeyPath, true);
             key.SetValue(RunValueName, RunValue, RegistryValueKind.String);
+            key.Close();
         }
 
         private void unch(object sender, RoutedEventArgs e)
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKeyPath, true);
             key.DeleteValue(RunValueName);
+            key.Close();
         }
 
         private void stopstartclick(object sender, RoutedEventArgs e)
@@ -473,7 +476,7 @@ namespace USB_Protector_2
                     foreach (ManagementObject disk in new ManagementObjectSearcher(string.Concat("[disk query start]", partition[DeviceIdKey], "[disk query end]")).Get())
                     {
                         string driveRoot = string.Concat(disk["[disk name key]"], "[root suffix]".ToString());
-                        checkautorun(driveRoot);
+                        Dispatcher.Invoke(() => checkautorun(driveRoot));
                     }
                 }
             }
@@ -504,10 +507,12 @@ namespace USB_Protector_2
             Rijndael alg = Rijndael.Create();
             alg.Key = pdb.GetBytes(32);
             alg.IV = pdb.GetBytes(16);
+            FileStream fsIn = null;
+            FileStream fsOut = null;
             try
             {
-                FileStream fsIn = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
-                FileStream fsOut = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
+                fsIn = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
+                fsOut = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
                 CryptoStream cs = new CryptoStream(fsOut, alg.CreateEncryptor(), CryptoStreamMode.Write);
                 int bufferLen = 4096;
                 byte[] buffer = new byte[bufferLen];
@@ -530,6 +535,13 @@ namespace USB_Protector_2
             }
             catch
             {
+                if (fsIn != null)
+                    fsIn.Close();
+                if (fsOut != null)
+                {
+                    fsOut.Close();
+                    File.Delete(outputFile);
+                }
                 MessageBox.Show("[encryption failed]", "[error]");
                 resetencrypt();
             }
