@@ -192,7 +192,7 @@ namespace USB_Protector_2
             int index = lstview.SelectedIndex;
             try
             {
-                string path = scanner.FileList[index].ToString();
+                string path = scanner.FileList[index];
                 if (scanner.Kill(path) != "[removed]")
                     throw new IOException();
                 scanner.FileTable.Rows[index].Delete();
@@ -210,7 +210,7 @@ namespace USB_Protector_2
             try
             {
                 int index = lstview.SelectedIndex;
-                string path = scanner.FileList[index].ToString();
+                string path = scanner.FileList[index];
                 DirectoryInfo dir = new DirectoryInfo(path);
                 while (dir != null && dir.ToString() != string.Empty)
                 {
@@ -413,7 +413,7 @@ namespace USB_Protector_2
             {
                 if (drive.DriveType == DriveType.Removable)
                 {
-                    drives.Add(drive.Name.ToString());
+                    drives.Add(drive.Name);
                 }
                 selectusb.ItemsSource = drives;
                 selectusb.SelectedIndex = 0;
@@ -475,7 +475,7 @@ namespace USB_Protector_2
                 {
                     foreach (ManagementObject disk in new ManagementObjectSearcher(string.Concat("[disk query start]", partition[DeviceIdKey], "[disk query end]")).Get())
                     {
-                        string driveRoot = string.Concat(disk["[disk name key]"], "[root suffix]".ToString());
+                        string driveRoot = string.Concat(disk["[disk name key]"], "[root suffix]");
                         Dispatcher.Invoke(() => checkautorun(driveRoot));
                     }
                 }
