@@ -54,8 +54,7 @@ namespace Decryptor
                 if (result == true)
                 {
                     //Show the selected file's path
-                    var fileName = picker.FileName;
-                    this.PathTextBox.Text = fileName;
+                    this.PathTextBox.Text = picker.FileName;
 
                     //Set Picker Button's Text to "DEC"
                     this.BrowseButton.Content = "DEC";
